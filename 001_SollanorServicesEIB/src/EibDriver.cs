@@ -1,0 +1,89 @@
+using System;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
+
+namespace Sollanor.Services.EIB
+{
+	public class EibDriver : MarshalByRefObject
+	{
+		public delegate void TelegramEventHandler(string groupAddress, byte[] data);
+		private event TelegramEventHandler EibTelegramReceivedInternal;
+		public event TelegramEventHandler EibTelegramReceived
+		{
+			add
+			{
+				if (EibTelegramReceivedInternal == null)
+				{
+					eib.EibDriverEvent += new EibDriverInternal.EibDriverEventHandler(OnEibEvent);
+				}
+				EibTelegramReceivedInternal += value;
+			}
+			remove
+			{
+				EibTelegramReceivedInternal -= value;
+				if (EibTelegramReceivedInternal == null)
+				{
+					eib.EibDriverEvent -= new EibDriverInternal.EibDriverEventHandler(OnEibEvent);
+				}
+			}
+		}
+
+		private EibDriverInternal eib;
+		private TcpChannel chan = null;
+
+		public EibDriver()
+		{
+		}
+
+		public EibDriver(string hostname)
+		{
+			chan = new TcpChannel(0);
+			ChannelServices.RegisterChannel(chan);
+
+			eib = (EibDriverInternal)Activator.GetObject(typeof(EibDriverInternal), "tcp://" + hostname + ":8000/EibDriver");
+		}
+
+
+		public EibDriver(string hostname, int port)
+		{
+			chan = new TcpChannel(0);
+			ChannelServices.RegisterChannel(chan);
+
+			eib = (EibDriverInternal)Activator.GetObject(typeof(EibDriverInternal), "tcp://" + hostname + ":" + port + "/EibDriver");
+		}
+
+		~EibDriver()
+		{
+			Close();
+		}
+
+		public void Close()
+		{
+			if (EibTelegramReceivedInternal != null)
+			{
+				throw new Exception("All events (EibDriver) have not been removed. Make sure that all events you have added (+=) are also removed (-=)");
+			}
+			if (chan != null)
+			{
+				ChannelServices.UnregisterChannel(chan);
+			}
+    chan = null;
+			eib = null;
+		}
+
+		public void SendTelegram(string groupAddress, byte[] data, int noOfBits)
+		{
+			eib.SendTelegram(groupAddress, data, noOfBits);
+		}
+
+		public void OnEibEvent(string groupAddress, byte[] data)
+		{
+			if (EibTelegramReceivedInternal != null)
+			{
+				EibTelegramReceivedInternal(groupAddress, data);
+			}
+		}
+
+	}
+}

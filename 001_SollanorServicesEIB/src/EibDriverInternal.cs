@@ -1,0 +1,85 @@
+using System;
+using System.Runtime.CompilerServices;
+using Microsoft.Win32;
+using Sollanor.Hardware.Drivers.EIB;
+
+namespace Sollanor.Services.EIB
+{
+	public class EibDriverInternal : MarshalByRefObject
+	{
+		private const string regSubKey = @"Software\Sollanor\Sollanor EIB Service";
+
+		public delegate void EibDriverEventHandler(string groupAddress, byte[] data);
+		private EibDriverEventHandler EibDriverEventEx;
+		public event EibDriverEventHandler EibDriverEvent
+		{
+			[MethodImpl(MethodImplOptions.Synchronized)]
+			add
+			{
+				EibDriverEventEx += value;
+			}
+			[MethodImpl(MethodImplOptions.Synchronized)]
+			remove
+			{
+				EibDriverEventEx -= value;
+			}
+		}
+
+		internal EibDriverInternal()
+		{
+			RegistryKey rKey = Registry.LocalMachine.OpenSubKey(regSubKey);
+
+			if (rKey == null) // Eib parameters not present in registry
+			{
+				throw new Exception("Registry key missing (Software\\Sollanor\\Sollanor EIB Service)");
+			}
+
+			int eibSerialPort = (int)rKey.GetValue("eib_serial_port", 1);
+
+			falcon = new Falcon();
+			falcon.ComPort = eibSerialPort;
+			falcon.TelegramReceived += new EIBTelegramEventHandler(EIBTelegramEventHandler);
+			falcon.Open();
+		}
+
+		~EibDriverInternal()
+		{
+			if (falcon == null)
+			{
+				return;
+			}
+			falcon.TelegramReceived -= new EIBTelegramEventHandler(EIBTelegramEventHandler);
+			falcon.Close();
+			falcon = null;
+		}
+
+		private Falcon falcon;
+
+		public void SendTelegram(string groupAddress, byte[] data, int noOfBits)
+		{
+			GroupAddress ga = new GroupAddress(groupAddress);
+			falcon.Transmit(ga, data, noOfBits);
+		}
+
+		private void EIBTelegramEventHandler(GroupAddress groupAddress, byte[] data)
+		{
+			if (EibDriverEventEx != null)
+			{
+				Delegate[] handlers = EibDriverEventEx.GetInvocationList();
+				EibDriverEventHandler handlerEx;
+				foreach (Delegate handler in handlers)
+				{
+					handlerEx = (EibDriverEventHandler)handler;
+					try
+					{
+						handlerEx(groupAddress.ToString(), data);
+					}
+					catch
+					{
+						EibDriverEventEx -= handlerEx;
+					}
+				}
+			}
+		}
+	}
+}
