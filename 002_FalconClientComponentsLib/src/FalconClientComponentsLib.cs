@@ -36,6 +36,16 @@ namespace FalconClientComponentsLib {
         }
     }
     
+    /// <summary>
+    /// The add and remove methods of the bus events, which Bus implements over the connection point.
+    /// </summary>
+    public interface IBusEvent_Event {
+        void add_OnStatus(IBusEvent_OnStatusEventHandler handler);
+        void remove_OnStatus(IBusEvent_OnStatusEventHandler handler);
+        void add_OnTelegram(IBusEvent_OnTelegramEventHandler handler);
+        void remove_OnTelegram(IBusEvent_OnTelegramEventHandler handler);
+    }
+
     // CLASS: Bus
     [ClassInterface(ClassInterfaceType.None), GuidAttribute("401b0438-ff4a-11d3-b34b-009027434ffa")]
     public class Bus : __Bus, IBusEvent_Event {
@@ -60,7 +70,7 @@ namespace FalconClientComponentsLib {
             m_IBusEventCP = ((System.Runtime.InteropServices.UCOMIConnectionPoint)(pCP));
             m_aIBusEventHelpers = new System.Collections.ArrayList();
         }
-        public override void add_OnStatus(IBusEvent_OnStatusEventHandler handler)
+        public virtual void add_OnStatus(IBusEvent_OnStatusEventHandler handler)
         {
             // All add and remove calls lock on this instance, so the lazy setup, the list and the
             // connection-point field change under one lock.
@@ -85,7 +95,7 @@ namespace FalconClientComponentsLib {
                 System.Threading.Monitor.Exit(this);
             }
         }
-        public override void remove_OnStatus(IBusEvent_OnStatusEventHandler handler)
+        public virtual void remove_OnStatus(IBusEvent_OnStatusEventHandler handler)
         {
             System.Threading.Monitor.Enter(this);
             try {
@@ -129,7 +139,7 @@ namespace FalconClientComponentsLib {
                 System.Threading.Monitor.Exit(this);
             }
         }
-        public override void add_OnTelegram(IBusEvent_OnTelegramEventHandler handler)
+        public virtual void add_OnTelegram(IBusEvent_OnTelegramEventHandler handler)
         {
             System.Threading.Monitor.Enter(this);
             try {
@@ -149,7 +159,7 @@ namespace FalconClientComponentsLib {
                 System.Threading.Monitor.Exit(this);
             }
         }
-        public override void remove_OnTelegram(IBusEvent_OnTelegramEventHandler handler)
+        public virtual void remove_OnTelegram(IBusEvent_OnTelegramEventHandler handler)
         {
             System.Threading.Monitor.Enter(this);
             try {
@@ -186,12 +196,12 @@ namespace FalconClientComponentsLib {
         {
         }
         /// <summary>
-        /// Dispose runs the finalizer on demand, then stops the collector from running it a second
-        /// time.
+        /// Dispose releases the COM object on demand (C# cannot call Finalize), then stops the
+        /// collector from running the finalizer.
         /// </summary>
         public virtual void Dispose()
         {
-            this.Finalize();
+            Marshal.FinalReleaseComObject(this);
             GC.SuppressFinalize(this);
         }
     }
@@ -222,6 +232,16 @@ namespace FalconClientComponentsLib {
         }
     }
     
+    /// <summary>
+    /// The add and remove methods of the bus monitor events, which BusmonClient implements.
+    /// </summary>
+    public interface IBusmonClientEvent_Event {
+        void add_OnTelegram(IBusmonClientEvent_OnTelegramEventHandler handler);
+        void remove_OnTelegram(IBusmonClientEvent_OnTelegramEventHandler handler);
+        void add_OnFalconMessage(IBusmonClientEvent_OnFalconMessageEventHandler handler);
+        void remove_OnFalconMessage(IBusmonClientEvent_OnFalconMessageEventHandler handler);
+    }
+
     // CLASS: BusmonClient
     [GuidAttribute("401b043b-ff4a-11d3-b34b-009027434ffa"), ClassInterface(ClassInterfaceType.None)]
     public class BusmonClient : __BusmonClient, IBusmonClientEvent_Event {
@@ -242,7 +262,7 @@ namespace FalconClientComponentsLib {
             m_IBusmonClientEventCP = ((System.Runtime.InteropServices.UCOMIConnectionPoint)(pCP));
             m_aIBusmonClientEventHelpers = new System.Collections.ArrayList();
         }
-        public override void add_OnTelegram(IBusmonClientEvent_OnTelegramEventHandler handler)
+        public virtual void add_OnTelegram(IBusmonClientEvent_OnTelegramEventHandler handler)
         {
             // The lock covers the lazy setup as well, so two first subscriptions cannot both run
             // InitIBusmonClientEvent.
@@ -262,7 +282,7 @@ namespace FalconClientComponentsLib {
                 System.Threading.Monitor.Exit(this);
             }
         }
-        public override void remove_OnTelegram(IBusmonClientEvent_OnTelegramEventHandler handler)
+        public virtual void remove_OnTelegram(IBusmonClientEvent_OnTelegramEventHandler handler)
         {
             System.Threading.Monitor.Enter(this);
             try {
@@ -297,7 +317,7 @@ namespace FalconClientComponentsLib {
                 System.Threading.Monitor.Exit(this);
             }
         }
-        public override void add_OnFalconMessage(IBusmonClientEvent_OnFalconMessageEventHandler handler)
+        public virtual void add_OnFalconMessage(IBusmonClientEvent_OnFalconMessageEventHandler handler)
         {
             System.Threading.Monitor.Enter(this);
             try {
@@ -317,7 +337,7 @@ namespace FalconClientComponentsLib {
                 System.Threading.Monitor.Exit(this);
             }
         }
-        public override void remove_OnFalconMessage(IBusmonClientEvent_OnFalconMessageEventHandler handler)
+        public virtual void remove_OnFalconMessage(IBusmonClientEvent_OnFalconMessageEventHandler handler)
         {
             System.Threading.Monitor.Enter(this);
             try {
@@ -354,12 +374,12 @@ namespace FalconClientComponentsLib {
         {
         }
         /// <summary>
-        /// The finalizer is called here directly and then suppressed, so it does not run again at
-        /// collection.
+        /// The COM object is released here directly (C# cannot call Finalize) and the finalizer is
+        /// suppressed, so it does not run at collection.
         /// </summary>
         public virtual void Dispose()
         {
-            this.Finalize();
+            Marshal.FinalReleaseComObject(this);
             GC.SuppressFinalize(this);
         }
     }
@@ -370,9 +390,12 @@ namespace FalconClientComponentsLib {
         public GroupDataClient()
         {
         }
+        /// <summary>
+        /// Releases the COM object (C# cannot call Finalize) and suppresses the finalizer.
+        /// </summary>
         public virtual void Dispose()
         {
-            this.Finalize();
+            Marshal.FinalReleaseComObject(this);
             GC.SuppressFinalize(this);
         }
     }
@@ -383,9 +406,12 @@ namespace FalconClientComponentsLib {
         public ConfirmedGroupDataClient()
         {
         }
+        /// <summary>
+        /// Releases the COM object (C# cannot call Finalize) and suppresses the finalizer.
+        /// </summary>
         public virtual void Dispose()
         {
-            this.Finalize();
+            Marshal.FinalReleaseComObject(this);
             GC.SuppressFinalize(this);
         }
     }

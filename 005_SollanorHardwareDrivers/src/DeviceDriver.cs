@@ -262,16 +262,16 @@ namespace Sollanor.Hardware.Drivers
 						// receives the same two bytes decoded its own way.
 						case 2:
 							if ( device is ITemperature )
-								((ITemperature) device).OnTemperatureEvent( EISValue.ToDouble( data, EISType.T2B ) );
+								((ITemperature) device).OnTemperatureEvent( EISValue.ToDouble( data, EISType.EIS5_16BitFloat ) );
 
 							if ( device is IS0PulseSensor )
-								((IS0PulseSensor) device).OnS0Event( EISValue.ToUInt16( data, EISType.T4B ) );
+								((IS0PulseSensor) device).OnS0Event( EISValue.ToUInt16( data, EISType.EIS10_16BitCounter ) );
 
 							if ( device is IKLuxSensor )
-								((IKLuxSensor) device).OnKLuxEvent( EISValue.ToUInt16( data, EISType.T4B ) );
+								((IKLuxSensor) device).OnKLuxEvent( EISValue.ToUInt16( data, EISType.EIS10_16BitCounter ) );
 
 							if ( device is IWindVelocity )
-								((IWindVelocity) device).OnWindVelocityEvent( EISValue.ToDouble( data, EISType.T2B ) );
+								((IWindVelocity) device).OnWindVelocityEvent( EISValue.ToDouble( data, EISType.EIS5_16BitFloat ) );
 							break;
 					}
 				}
@@ -297,18 +297,18 @@ namespace Sollanor.Hardware.Drivers
 						case 2:
 							if ( device is ITemperature )
 							{
-								double temperature = EISValue.ToDouble( data, EISType.T2B );
+								double temperature = EISValue.ToDouble( data, EISType.EIS5_16BitFloat );
 								((ITemperature) device).OnTemperatureEvent( temperature );
 							}
 
 							if ( device is IS0PulseSensor )
-								((IS0PulseSensor) device).OnS0Event( EISValue.ToUInt16( data, EISType.T4B ) );
+								((IS0PulseSensor) device).OnS0Event( EISValue.ToUInt16( data, EISType.EIS10_16BitCounter ) );
 
 							if ( device is IKLuxSensor )
-								((IKLuxSensor) device).OnKLuxEvent( EISValue.ToUInt16( data, EISType.T4B ) );
+								((IKLuxSensor) device).OnKLuxEvent( EISValue.ToUInt16( data, EISType.EIS10_16BitCounter ) );
 
 							if ( device is IWindVelocity )
-								((IWindVelocity) device).OnWindVelocityEvent( EISValue.ToDouble( data, EISType.T2B ) );
+								((IWindVelocity) device).OnWindVelocityEvent( EISValue.ToDouble( data, EISType.EIS5_16BitFloat ) );
 							break;
 					}
 				}

@@ -157,13 +157,13 @@ namespace Sollanor.Services.X10
             switch (function)
             {
                 case "AllLightsOff" :
-                    x10func = Sollanor.Hardware.Drivers.X10.X10Function.AllLightsOff;
+                    x10func = Sollanor.Hardware.Drivers.X10.X10Function.X10_AllLightsOff;
                     break;
                 case "AllLightsOn":
-                    x10func = Sollanor.Hardware.Drivers.X10.X10Function.AllLightsOn;
+                    x10func = Sollanor.Hardware.Drivers.X10.X10Function.X10_AllLightsOn;
                     break;
                 case "AllUnitsOff":
-                    x10func = Sollanor.Hardware.Drivers.X10.X10Function.AllUnitsOff;
+                    x10func = Sollanor.Hardware.Drivers.X10.X10Function.X10_AllUnitsOff;
                     break;
                 default : throw new Exception("Function of type \"" + function + "\" not supported by SendX10Command.");
             }

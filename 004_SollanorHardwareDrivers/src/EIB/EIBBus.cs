@@ -439,7 +439,7 @@ namespace Sollanor.Hardware.Drivers.EIB
                 // create a new group data object
                 m_groupDataTransfer = new GroupData();
                 // The connection must be attached before advising, or no telegrams would arrive.
-                m_groupDataTransfer.Connection = (IConnection)con;
+                m_groupDataTransfer.set_Connection((IConnection)con);
 
                 //connect
                 UCOMIConnectionPointContainer iCPC = (UCOMIConnectionPointContainer)m_groupDataTransfer;
