@@ -238,10 +238,10 @@ namespace Sollanor.Hardware.Drivers.EIB
 
         public static EISValue Parse(byte[] data, EISType type)
         {
+            // data must be stored before Type is assigned, as in the constructor.
             EISValue val = new EISValue();
-            val.Type = type;
             val.data = data;
-            val.Update();
+            val.Type = type;
             return val;
         }
 
