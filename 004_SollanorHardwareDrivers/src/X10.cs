@@ -5,7 +5,8 @@ namespace Sollanor.Hardware.Drivers
 
 	/// <summary>
 	/// Driver for a powerline interface on a serial port; one background thread reads incoming
-	/// traffic while the public Send methods write from the caller's thread.
+	/// traffic while the public Send methods write from the caller's thread, each holding a lock
+	/// on this object while it uses the port.
 	/// </summary>
 	public class X10
 	{
@@ -168,7 +169,7 @@ namespace Sollanor.Hardware.Drivers
 			transmit[0] = 0x04;
 			transmit[1]=(byte)(((int)houseCode << 4)|((int)deviceCode));
 
-			return SendData(transmit, 3);
+			lock (this) return SendData(transmit, 3);
 		}
 
 		/// <summary>
@@ -181,7 +182,7 @@ namespace Sollanor.Hardware.Drivers
 			transmit[0] = (byte)((dimAmount<<3)|0x06);
 			transmit[1] = (byte)(((int)houseCode<<4)|((int)function));
 
-			return SendData(transmit, 3);
+			lock (this) return SendData(transmit, 3);
 		}
 		#endregion
 
@@ -232,35 +233,40 @@ namespace Sollanor.Hardware.Drivers
 			byte data;
 			do
 			{
-				// An empty result means the read timed out; the loop then sleeps and polls again.
-				byte[] dataBuffer = port.Read(1);
-				if (dataBuffer.Length > 0)
+				lock (this)
 				{
-					
-					// flush buffer to make sure skipped messages don't get sent back
-					while(port.HasData)
+					// Only a byte already buffered is read, under the lock that each send holds, so a
+					// send and this loop never read the port at the same time. An empty result means
+					// nothing came; the loop then waits with the lock released and polls again.
+					byte[] dataBuffer = port.HasData ? port.Read(1) : new byte[0];
+					if (dataBuffer.Length > 0)
 					{
-						port.Read(1);
-					}
 					
-					data = dataBuffer[0];
-					// 0x5A means the interface has received data to upload; 0xA5 means it asks for
-					// its clock to be set.
-					if (data == 0x5A)
-					{
-						if(ReceiveInterfaceData())
+						// flush buffer to make sure skipped messages don't get sent back
+						while(port.HasData)
 						{
-							ParseAndSendMessages();
+							port.Read(1);
+						}
+					
+						data = dataBuffer[0];
+						// 0x5A means the interface has received data to upload; 0xA5 means it asks for
+						// its clock to be set.
+						if (data == 0x5A)
+						{
+							if(ReceiveInterfaceData())
+							{
+								ParseAndSendMessages();
+							}
+						}
+						else if(data == 0xA5)
+						{
+							SetInterfaceClock();
 						}
 					}
-					else if(data == 0xA5)
+					else
 					{
-						SetInterfaceClock();
+						Monitor.Wait(this, 100);
 					}
-				}
-				else
-				{
-					Thread.Sleep(100);
 				}
 			} while(port != null);
 		}
@@ -419,8 +425,11 @@ namespace Sollanor.Hardware.Drivers
 			buffer[5] = 0x60;
 			buffer[5] |= 1; // auto / manual mode (1 for period mode, 0 for normal mode)
 			
-			WriteByte(0x9B);
-			return SendData(buffer, 3);
+			lock (this)
+			{
+				WriteByte(0x9B);
+				return SendData(buffer, 3);
+			}
 		}
 		#endregion
 		
