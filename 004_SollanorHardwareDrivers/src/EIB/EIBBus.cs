@@ -411,8 +411,7 @@ namespace Sollanor.Hardware.Drivers.EIB
             PortNumber[] ports=new PortNumber[]{PortNumber.PORT1,PortNumber.PORT2,PortNumber.PORT3,PortNumber.PORT4,PortNumber.PORT5,PortNumber.PORT6,PortNumber.PORT7,PortNumber.PORT8};
             try
             {
-                // m_comPort is 1-based: 1 selects PORT1, and values outside 1-8 throw
-                // IndexOutOfRangeException.
+                // m_comPort is 1-based: 1 selects PORT1, and the ComPort setter keeps it within 1-8.
                 string guid = ediManager.GetStandardEdiGuid(ports[m_comPort-1],EdiType.SERIAL);
                 _GUID temp = Parse(guid);
 
@@ -526,7 +525,7 @@ namespace Sollanor.Hardware.Drivers.EIB
             get { return m_comPort; }
             set
             {
-                if (m_comPort < 1 || m_comPort > 8)
+                if (value < 1 || value > 8)
                 {
                     throw new Exception("Invalid com port number [1-8]");
                 }
