@@ -86,8 +86,12 @@ namespace Sollanor.Services.X10
             this.comPort	= (int) r.GetValue("x10_serial_port", 1);
             this.port	= (int) r.GetValue("remoting_port", 8000);
 
-            // Start Network Services
-            this.chan = new System.Runtime.Remoting.Channels.Tcp.TcpChannel(this.port);
+            // Start Network Services; a Full type filter lets clients hand in event handlers
+            System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider provider = new System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider();
+            provider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+            System.Collections.IDictionary props = new System.Collections.Hashtable();
+            props["port"] = this.port;
+            this.chan = new System.Runtime.Remoting.Channels.Tcp.TcpChannel(props, null, provider);
             System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(this.chan);
             System.Runtime.Remoting.RemotingConfiguration.RegisterWellKnownServiceType(typeof(X10DriverInternal),"X10Driver", System.Runtime.Remoting.WellKnownObjectMode.Singleton);
 
@@ -108,6 +112,7 @@ namespace Sollanor.Services.X10
 
             r.SetValue("x10_serial_port", this.comPort);
             r.SetValue("remoting_port", this.port);
+            r.Close(); // writes the values out (Mono's registry saves a key when it is closed)
             System.Runtime.Remoting.Channels.ChannelServices.UnregisterChannel(this.chan);
         }
     }

@@ -40,6 +40,8 @@ namespace Sollanor.Hardware.Drivers
                 Close();
             }
             port.Open(); thread = new Thread(new ThreadStart(this.ReceiveThread));
+            // A background thread does not keep the program (or a stopped service) running.
+            thread.IsBackground = true;
             thread.Start();
         }
 

@@ -201,6 +201,7 @@ namespace Sollanor.Hardware.Drivers
 				port.Open();
 
 				receiveThread = new Thread(new ThreadStart(ReceiveThread));
+				receiveThread.IsBackground = true;
 				receiveThread.Start();
 			}
 			catch

@@ -245,7 +245,7 @@ namespace Sollanor.Services.X10
             if (regKey == null)
                 throw new Exception("Registry key missing (" + regSubKey + ")");
 
-            int x10port = (int)regKey.GetValue("X10_serial_port", 1);
+            int x10port = (int)regKey.GetValue("x10_serial_port", 1);
 
             x10driver = new Sollanor.Hardware.Drivers.X10(x10port);
             x10driver.OnOffEvent += new Sollanor.Hardware.Drivers.X10.X10OnOffEventHandler(this.OnOnOffEvent);
