@@ -9,6 +9,12 @@ namespace Sollanor.Services.EIB
 	{
 		private const string regSubKey = @"Software\Sollanor\Sollanor EIB Service";
 
+		// No timeout: the singleton lives as long as its service, with its clients' event handlers.
+		public override Object InitializeLifetimeService()
+		{
+			return null;
+		}
+
 		public delegate void EibDriverEventHandler(string groupAddress, byte[] data);
 		private EibDriverEventHandler EibDriverEventEx;
 		public event EibDriverEventHandler EibDriverEvent
