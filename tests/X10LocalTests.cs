@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Concurrent;
+using Sollanor.Hardware.Drivers;
+using Xunit;
+
+public class X10LocalTests
+{
+	const X10.X10HouseCode A = X10.X10HouseCode.X10_A;
+
+	[Fact]
+	public void DriverSendsAndRaisesEventsThroughTheInterface()
+	{
+		using (Rig rig = new Rig())
+		{
+			Rig.Program x10Interface = rig.X10Interface(3);
+			X10 x10 = new X10(3);
+			BlockingCollection<string> events = new BlockingCollection<string>();
+			x10.OnOffEvent += (house, unit, on) => events.Add(X10.GetHouseCode(house) + X10.GetDeviceCode(unit) + " " + on);
+			x10.DimEvent += (house, unit, value) => events.Add(X10.GetHouseCode(house) + X10.GetDeviceCode(unit) + " dim " + value);
+			x10.BrightEvent += (house, unit, value) => events.Add(X10.GetHouseCode(house) + X10.GetDeviceCode(unit) + " bright " + value);
+			x10.AllUnitsOff += () => events.Add("all units off");
+			x10.AllLightsOn += () => events.Add("all lights on");
+			x10.AllLightsOff += () => events.Add("all lights off");
+			x10.Connect();
+			try
+			{
+				x10.SendX10On(A, X10.X10DeviceCode.X10_1);
+				x10.SendX10Off(X10.X10HouseCode.X10_P, X10.X10DeviceCode.X10_16);
+				x10.SendX10On(A, X10.X10DeviceCode.X10_2, false);
+				x10.SendX10Dim(A, X10.X10DeviceCode.X10_3, 22);
+				x10.SendX10Bright(X10.X10HouseCode.X10_M, X10.X10DeviceCode.X10_13, 5);
+				x10.SendX10(X10.X10HouseCode.X10_B, X10.X10Function.X10_AllUnitsOff);
+				foreach (string line in new string[] { "A1", "A On", "P16", "P Off", "A2", "A Off", "A3", "A Dim 22", "M13", "M Bright 5", "B AllUnitsOff" })
+					x10Interface.Expect(line);
+				for (int i = 0; i < 20; i++)
+					x10.SendX10On(A, X10.X10DeviceCode.X10_4, i % 2 == 0);
+				for (int i = 0; i < 20; i++)
+				{
+					x10Interface.Expect("A4");
+					x10Interface.Expect(i % 2 == 0 ? "A On" : "A Off");
+				}
+
+				foreach (string line in new string[] { "C5 On", "C5 Off", "A7 Dim 105", "A8 Bright 210", "A AllUnitsOff", "A AllLightsOn", "A AllLightsOff" })
+					x10Interface.Type(line);
+				foreach (string expected in new string[] { "C5 True", "C5 False", "A7 dim 50", "A8 bright 100", "all units off", "all lights on", "all lights off" })
+				{
+					string raised;
+					Assert.True(events.TryTake(out raised, 10000), "no event for " + expected);
+					Assert.Equal(expected, raised);
+				}
+
+				x10Interface.Type("clock");
+				Assert.StartsWith("Clock set to day " + DateTime.Now.DayOfYear + " (" + DateTime.Now.DayOfWeek + ") " + DateTime.Now.ToString("HH:mm"), x10Interface.Next());
+			}
+			finally
+			{
+				x10.Disconnect();
+			}
+			// Disconnect ended the receive thread: traffic raises nothing any more.
+			x10Interface.Type("A1 On");
+			string late;
+			Assert.False(events.TryTake(out late, 2000), "event after Disconnect: " + late);
+		}
+	}
+
+	[Fact]
+	public void X10OnOffDeviceFollowsItsOwnUnitOnly()
+	{
+		using (Rig rig = new Rig())
+		{
+			Rig.Program x10Interface = rig.X10Interface(1);
+			X10 x10 = new X10(1);
+			X10OnOffDevice device = new X10OnOffDevice(x10, A, X10.X10DeviceCode.X10_2);
+			BlockingCollection<bool> states = new BlockingCollection<bool>();
+			device.OnOffEvent += on => states.Add(on);
+			x10.Connect();
+			try
+			{
+				x10Interface.Type("A1 On");
+				x10Interface.Type("B2 On");
+				x10Interface.Type("A2 On");
+				x10Interface.Type("A2 Off");
+				bool state;
+				Assert.True(states.TryTake(out state, 10000));
+				Assert.True(state);
+				Assert.True(states.TryTake(out state, 10000));
+				Assert.False(state);
+				Assert.Empty(states);
+			}
+			finally
+			{
+				x10.Disconnect();
+			}
+		}
+	}
+
+	[Fact]
+	public void DeviceDriverSwitchesAndFollowsX10Devices()
+	{
+		using (Rig rig = new Rig())
+		{
+			Rig.Program x10Interface = rig.X10Interface(2);
+			DeviceDrivers.SwitchesAndFollowsX10(new DeviceDriver(2, DriverType.X10), x10Interface);
+		}
+	}
+
+	[Fact]
+	public void CheckComPortFindsTheInterface()
+	{
+		using (Rig rig = new Rig())
+		{
+			Rig.Program x10Interface = rig.X10Interface(4);
+			Assert.True(X10.CheckComPort(4));
+			Assert.StartsWith("Clock set to day", x10Interface.Next());
+			Assert.False(X10.CheckComPort(5));
+			Exception e = Assert.ThrowsAny<Exception>(() => new X10(5).Connect());
+			Assert.Equal("Could not connect to X10 hardware", e.Message);
+		}
+	}
+
+	[Fact]
+	public void CodesOutsideTheirRangesThrow()
+	{
+		Assert.Equal(X10.X10HouseCode.X10_P, X10.ParseHouseCode("P"));
+		Assert.Equal("P", X10.GetHouseCode(X10.X10HouseCode.X10_P));
+		Assert.Equal(X10.X10DeviceCode.X10_16, X10.ParseDeviceCode(16));
+		Assert.Equal(16, X10.GetDeviceCode(X10.X10DeviceCode.X10_16));
+		Assert.ThrowsAny<Exception>(() => X10.ParseHouseCode("Q"));
+		Assert.ThrowsAny<Exception>(() => X10.ParseDeviceCode(0));
+		Assert.ThrowsAny<Exception>(() => X10.ParseDeviceCode(17));
+	}
+}
