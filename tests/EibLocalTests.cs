@@ -31,15 +31,18 @@ public class EibLocalTests
 				bus.Type("0A01 0C 1A");
 				Assert.Equal("1/2/1 0C-1A", DeviceDrivers.Take(telegrams));
 				bus.Type("0A03 01");
+				bus.Type("0A04 00");
 				Assert.Equal("1/2/3 01", DeviceDrivers.Take(telegrams));
+				// The trace follows the handlers; a telegram is handled after the one before is traced.
+				Assert.Equal("1/2/4 00", DeviceDrivers.Take(telegrams));
 				Assert.Contains("1/2/1=> 3098", trace.ToString());
 				Assert.Contains("1/2/1(temp) => 21", trace.ToString());
+				Assert.Contains("1/2/3: 1, 1", trace.ToString());
 
 				falcon.Close();
 				falcon.Open();
 				bus.Type("0A03 00");
 				Assert.Equal("1/2/3 00", DeviceDrivers.Take(telegrams));
-				Assert.Contains("1/2/3: 1, 1", trace.ToString());
 			}
 			finally
 			{

@@ -50,7 +50,10 @@ public class X10LocalTests
 				}
 
 				x10Interface.Type("clock");
-				Assert.StartsWith("Clock set to day " + DateTime.Now.DayOfYear + " (" + DateTime.Now.DayOfWeek + ") " + DateTime.Now.ToString("HH:mm"), x10Interface.Next());
+				string clock = x10Interface.Next();
+				DateTime now = DateTime.Now;
+				Assert.StartsWith("Clock set to day " + now.DayOfYear + " (" + now.DayOfWeek + ") ", clock);
+				Assert.InRange(TimeSpan.Parse(clock.Substring(clock.Length - 8)), now.TimeOfDay - TimeSpan.FromSeconds(10), now.TimeOfDay);
 			}
 			finally
 			{
