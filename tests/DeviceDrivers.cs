@@ -8,13 +8,6 @@ using Xunit;
 /// </summary>
 public static class DeviceDrivers
 {
-	public static string Take(BlockingCollection<string> events)
-	{
-		string raised;
-		Assert.True(events.TryTake(out raised, 10000), "no event");
-		return raised;
-	}
-
 	public static void SwitchesAndFollowsX10(DeviceDriver driver, Rig.Program x10Interface)
 	{
 		OnOffDevice lamp = new OnOffDevice("lamp", "A1");
@@ -38,10 +31,10 @@ public static class DeviceDrivers
 				x10Interface.Expect(line);
 
 			x10Interface.Type("A1 On");
-			Assert.Equal("lamp True", Take(events));
+			Assert.Equal("lamp True", Rig.Take(events));
 			Assert.True(lamp.On);
 			x10Interface.Type("A2 On");
-			Assert.Equal("inverted False", Take(events));
+			Assert.Equal("inverted False", Rig.Take(events));
 		}
 		finally
 		{
@@ -78,19 +71,19 @@ public static class DeviceDrivers
 			bus.Expect("0A03 00 short");
 
 			bus.Type("0A03 01");
-			Assert.Equal("lamp True", Take(events));
+			Assert.Equal("lamp True", Rig.Take(events));
 			Assert.True(lamp.On);
 			// Two bytes to the on/off device, and to an address with no device, change nothing.
 			bus.Type("0A03 00 01");
 			bus.Type("0A09 0C 1A");
 			bus.Type("0A01 0C 1A");
-			Assert.Equal("temperature 21", Take(events));
+			Assert.Equal("temperature 21", Rig.Take(events));
 			bus.Type("0A05 01 2C");
-			Assert.Equal("meter 300", Take(events));
+			Assert.Equal("meter 300", Rig.Take(events));
 			bus.Type("0A06 01 2C");
-			Assert.Equal("light 300", Take(events));
+			Assert.Equal("light 300", Rig.Take(events));
 			bus.Type("0A07 8C 1A");
-			Assert.Equal("wind -21", Take(events));
+			Assert.Equal("wind -21", Rig.Take(events));
 			Assert.Equal(21.0, temperature.Temperature);
 			Assert.Equal(300, meter.S0PulseCount);
 			Assert.Equal(300, light.KLux);

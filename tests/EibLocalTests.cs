@@ -29,12 +29,12 @@ public class EibLocalTests
 				bus.Expect("0A7A 0C 1A");
 
 				bus.Type("0A01 0C 1A");
-				Assert.Equal("1/2/1 0C-1A", DeviceDrivers.Take(telegrams));
+				Assert.Equal("1/2/1 0C-1A", Rig.Take(telegrams));
 				bus.Type("0A03 01");
 				bus.Type("0A04 00");
-				Assert.Equal("1/2/3 01", DeviceDrivers.Take(telegrams));
+				Assert.Equal("1/2/3 01", Rig.Take(telegrams));
 				// The trace follows the handlers; a telegram is handled after the one before is traced.
-				Assert.Equal("1/2/4 00", DeviceDrivers.Take(telegrams));
+				Assert.Equal("1/2/4 00", Rig.Take(telegrams));
 				Assert.Contains("1/2/1=> 3098", trace.ToString());
 				Assert.Contains("1/2/1(temp) => 21", trace.ToString());
 				Assert.Contains("1/2/3: 1, 1", trace.ToString());
@@ -42,7 +42,7 @@ public class EibLocalTests
 				falcon.Close();
 				falcon.Open();
 				bus.Type("0A03 00");
-				Assert.Equal("1/2/3 00", DeviceDrivers.Take(telegrams));
+				Assert.Equal("1/2/3 00", Rig.Take(telegrams));
 			}
 			finally
 			{
@@ -60,8 +60,8 @@ public class EibLocalTests
 			Rig.Program bus = rig.BusEnd(1);
 			Falcon falcon = new Falcon();
 			Sollanor.Hardware.Drivers.EIB.OnOffDevice device = new Sollanor.Hardware.Drivers.EIB.OnOffDevice(falcon, new GroupAddress("1/2/3"));
-			BlockingCollection<bool> states = new BlockingCollection<bool>();
-			device.OnOffEvent += on => states.Add(on);
+			BlockingCollection<string> states = new BlockingCollection<string>();
+			device.OnOffEvent += on => states.Add(on.ToString());
 			falcon.Open();
 			try
 			{
@@ -70,11 +70,8 @@ public class EibLocalTests
 				// Two bytes make the device throw; the bus goes on with the next telegram.
 				bus.Type("0A03 01 00");
 				bus.Type("0A03 00");
-				bool state;
-				Assert.True(states.TryTake(out state, 10000));
-				Assert.True(state);
-				Assert.True(states.TryTake(out state, 10000));
-				Assert.False(state);
+				Assert.Equal("True", Rig.Take(states));
+				Assert.Equal("False", Rig.Take(states));
 				Assert.Empty(states);
 			}
 			finally

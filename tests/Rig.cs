@@ -75,6 +75,14 @@ public sealed class Rig : IDisposable
 		return File.ReadAllText(Path.Combine(Dir, "registry/LocalMachine/software/sollanor/" + key.ToLower() + "/values.xml"));
 	}
 
+	/// <summary>The next event a handler added, within ten seconds.</summary>
+	public static string Take(BlockingCollection<string> events)
+	{
+		string raised;
+		Assert.True(events.TryTake(out raised, 10000), "no event");
+		return raised;
+	}
+
 	public static int FreePort()
 	{
 		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);

@@ -54,9 +54,9 @@ public class ServiceTests
 				x10Interface.Type("D4 On");
 				x10Interface.Type("D4 Dim 105");
 				x10Interface.Type("D5 Bright 42");
-				Assert.Equal("D4 True", DeviceDrivers.Take(events));
-				Assert.Equal("D4 dim 50", DeviceDrivers.Take(events));
-				Assert.Equal("D5 bright 20", DeviceDrivers.Take(events));
+				Assert.Equal("D4 True", Rig.Take(events));
+				Assert.Equal("D4 dim 50", Rig.Take(events));
+				Assert.Equal("D5 bright 20", Rig.Take(events));
 				Assert.Contains("have not been removed", Assert.ThrowsAny<Exception>(() => driver.Disconnect()).Message);
 			}
 			finally
@@ -101,7 +101,7 @@ public class ServiceTests
 				bus.Expect("0A03 01 short");
 				bus.Expect("0A04 0C 1A");
 				bus.Type("0A01 0C 1A");
-				Assert.Equal("1/2/1 0C-1A", DeviceDrivers.Take(telegrams));
+				Assert.Equal("1/2/1 0C-1A", Rig.Take(telegrams));
 				Assert.Contains("have not been removed", Assert.ThrowsAny<Exception>(() => driver.Close()).Message);
 			}
 			finally

@@ -43,11 +43,7 @@ public class X10LocalTests
 				foreach (string line in new string[] { "C5 On", "C5 Off", "A7 Dim 105", "A8 Bright 210", "A AllUnitsOff", "A AllLightsOn", "A AllLightsOff" })
 					x10Interface.Type(line);
 				foreach (string expected in new string[] { "C5 True", "C5 False", "A7 dim 50", "A8 bright 100", "all units off", "all lights on", "all lights off" })
-				{
-					string raised;
-					Assert.True(events.TryTake(out raised, 10000), "no event for " + expected);
-					Assert.Equal(expected, raised);
-				}
+					Assert.Equal(expected, Rig.Take(events));
 
 				x10Interface.Type("clock");
 				string clock = x10Interface.Next();
@@ -74,8 +70,8 @@ public class X10LocalTests
 			Rig.Program x10Interface = rig.X10Interface(1);
 			X10 x10 = new X10(1);
 			X10OnOffDevice device = new X10OnOffDevice(x10, A, X10.X10DeviceCode.X10_2);
-			BlockingCollection<bool> states = new BlockingCollection<bool>();
-			device.OnOffEvent += on => states.Add(on);
+			BlockingCollection<string> states = new BlockingCollection<string>();
+			device.OnOffEvent += on => states.Add(on.ToString());
 			x10.Connect();
 			try
 			{
@@ -83,11 +79,8 @@ public class X10LocalTests
 				x10Interface.Type("B2 On");
 				x10Interface.Type("A2 On");
 				x10Interface.Type("A2 Off");
-				bool state;
-				Assert.True(states.TryTake(out state, 10000));
-				Assert.True(state);
-				Assert.True(states.TryTake(out state, 10000));
-				Assert.False(state);
+				Assert.Equal("True", Rig.Take(states));
+				Assert.Equal("False", Rig.Take(states));
 				Assert.Empty(states);
 			}
 			finally
