@@ -7,6 +7,12 @@ namespace Sollanor.Services.EIB
 {
 	public class EibDriver : MarshalByRefObject
 	{
+		// No timeout: the service calls back on this object for as long as a handler is attached.
+		public override Object InitializeLifetimeService()
+		{
+			return null;
+		}
+
 		public delegate void TelegramEventHandler(string groupAddress, byte[] data);
 		private event TelegramEventHandler EibTelegramReceivedInternal;
 		public event TelegramEventHandler EibTelegramReceived
