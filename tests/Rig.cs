@@ -50,7 +50,7 @@ public sealed class Rig : IDisposable
 	/// </summary>
 	public Program Service(string exe, string key, int remotingPort, string serialName, int serialPort)
 	{
-		string keyDir = Path.Combine(Dir, "registry/LocalMachine/software/sollanor/" + key.ToLower());
+		string keyDir = KeyDir(key);
 		Directory.CreateDirectory(keyDir);
 		File.WriteAllText(Path.Combine(keyDir, "values.xml"), "<values>\n<value name=\"" + serialName + "\"\ntype=\"int\">"
 			+ serialPort + "</value>\n<value name=\"remoting_port\"\ntype=\"int\">" + remotingPort + "</value>\n</values>\n");
@@ -72,7 +72,13 @@ public sealed class Rig : IDisposable
 
 	public string Settings(string key)
 	{
-		return File.ReadAllText(Path.Combine(Dir, "registry/LocalMachine/software/sollanor/" + key.ToLower() + "/values.xml"));
+		return File.ReadAllText(Path.Combine(KeyDir(key), "values.xml"));
+	}
+
+	/// <summary>Where Mono keeps a key of Registry.LocalMachine under MONO_REGISTRY_PATH.</summary>
+	private string KeyDir(string key)
+	{
+		return Path.Combine(Dir, "registry/LocalMachine/software/sollanor/" + key.ToLower());
 	}
 
 	/// <summary>The next event a handler added, within ten seconds.</summary>
