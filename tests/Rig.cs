@@ -76,7 +76,7 @@ public sealed class Rig : IDisposable
 	}
 
 	/// <summary>Where Mono keeps a key of Registry.LocalMachine under MONO_REGISTRY_PATH.</summary>
-	private string KeyDir(string key)
+	public string KeyDir(string key)
 	{
 		return Path.Combine(Dir, "registry/LocalMachine/software/sollanor/" + key.ToLower());
 	}

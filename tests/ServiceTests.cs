@@ -14,7 +14,7 @@ public class ServiceTests
 	/// <summary>Stops the service with SIGTERM; its OnStop must write the settings out again.</summary>
 	static void StopAndCheckSettings(Rig rig, Rig.Program service, string key, string serialName, int serialPort, int remotingPort)
 	{
-		File.Delete(Path.Combine(rig.Dir, "registry/LocalMachine/software/sollanor/" + key.ToLower() + "/values.xml"));
+		File.Delete(Path.Combine(rig.KeyDir(key), "values.xml"));
 		Rig.Terminate(service);
 		string settings = rig.Settings(key);
 		Assert.Contains("<value name=\"" + serialName + "\"\ntype=\"int\">" + serialPort + "</value>", settings);
