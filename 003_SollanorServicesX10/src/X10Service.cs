@@ -85,6 +85,7 @@ namespace Sollanor.Services.X10
             //
             this.comPort	= (int) r.GetValue("x10_serial_port", 1);
             this.port	= (int) r.GetValue("remoting_port", 8000);
+            r.Close();
 
             // Start Network Services; a Full type filter lets clients hand in event handlers
             System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider provider = new System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider();
