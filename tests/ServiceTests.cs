@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using Sollanor.Hardware.Drivers;
 using Sollanor.Services.EIB;
@@ -21,6 +22,18 @@ public class ServiceTests
 		Assert.Contains("<value name=\"remoting_port\"\ntype=\"int\">" + remotingPort + "</value>", settings);
 	}
 
+	/// <summary>A client program that ends with its handler still attached must end without an error.</summary>
+	static void ClientEndsWithAHandlerAttached(Rig rig, string code)
+	{
+		string script = Path.Combine(rig.Dir, "client.cs");
+		File.WriteAllText(script, code);
+		ProcessStartInfo info = new ProcessStartInfo("csharp", "-r:" + Path.Combine(Rig.Bin, "Sollanor.Hardware.Drivers.dll") + " " + script);
+		info.UseShellExecute = false;
+		Process client = Process.Start(info);
+		Assert.True(client.WaitForExit(20000), "the client did not end");
+		Assert.Equal(0, client.ExitCode);
+	}
+
 	[Fact]
 	public void X10ClientSendsAndReceivesThroughTheService()
 	{
@@ -37,6 +50,10 @@ public class ServiceTests
 			driver.X10OnOffEvent += onOff;
 			driver.X10DimEvent += dim;
 			driver.X10BrightEvent += bright;
+			// A second driver in the same process has a channel of its own.
+			X10Driver second = new X10Driver("localhost", port);
+			X10Driver.OnOffEventHandler secondOnOff = (address, on) => events.Add("second " + address + " " + on);
+			second.X10OnOffEvent += secondOnOff;
 			try
 			{
 				driver.SendOnOffCommand("A1", true);
@@ -55,6 +72,7 @@ public class ServiceTests
 				x10Interface.Type("D4 Dim 105");
 				x10Interface.Type("D5 Bright 42");
 				Assert.Equal("D4 True", Rig.Take(events));
+				Assert.Equal("second D4 True", Rig.Take(events));
 				Assert.Equal("D4 dim 50", Rig.Take(events));
 				Assert.Equal("D5 bright 20", Rig.Take(events));
 				Assert.Contains("have not been removed", Assert.ThrowsAny<Exception>(() => driver.Disconnect()).Message);
@@ -65,7 +83,11 @@ public class ServiceTests
 				driver.X10DimEvent -= dim;
 				driver.X10BrightEvent -= bright;
 				driver.Disconnect();
+				second.X10OnOffEvent -= secondOnOff;
+				second.Disconnect();
 			}
+			ClientEndsWithAHandlerAttached(rig, "var driver = new Sollanor.Services.X10.X10Driver(\"localhost\", " + port + ");\n"
+				+ "driver.X10OnOffEvent += (address, on) => {};\n");
 			StopAndCheckSettings(rig, service, X10Key, "x10_serial_port", 2, port);
 		}
 	}
@@ -94,6 +116,9 @@ public class ServiceTests
 			BlockingCollection<string> telegrams = new BlockingCollection<string>();
 			EibDriver.TelegramEventHandler handler = (address, data) => telegrams.Add(address + " " + BitConverter.ToString(data));
 			driver.EibTelegramReceived += handler;
+			EibDriver second = new EibDriver("localhost", port);
+			EibDriver.TelegramEventHandler secondHandler = (address, data) => telegrams.Add("second " + address);
+			second.EibTelegramReceived += secondHandler;
 			try
 			{
 				driver.SendTelegram("1/2/3", new byte[] { 1 }, 1);
@@ -102,13 +127,18 @@ public class ServiceTests
 				bus.Expect("0A04 0C 1A");
 				bus.Type("0A01 0C 1A");
 				Assert.Equal("1/2/1 0C-1A", Rig.Take(telegrams));
+				Assert.Equal("second 1/2/1", Rig.Take(telegrams));
 				Assert.Contains("have not been removed", Assert.ThrowsAny<Exception>(() => driver.Close()).Message);
 			}
 			finally
 			{
 				driver.EibTelegramReceived -= handler;
 				driver.Close();
+				second.EibTelegramReceived -= secondHandler;
+				second.Close();
 			}
+			ClientEndsWithAHandlerAttached(rig, "var driver = new Sollanor.Services.EIB.EibDriver(\"localhost\", " + port + ");\n"
+				+ "driver.EibTelegramReceived += (address, data) => {};\n");
 			StopAndCheckSettings(rig, service, EibKey, "eib_serial_port", 4, port);
 		}
 	}

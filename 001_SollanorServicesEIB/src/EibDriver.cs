@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
@@ -44,7 +45,10 @@ namespace Sollanor.Services.EIB
 
 		public EibDriver(string hostname)
 		{
-			chan = new TcpChannel(0);
+			Hashtable props = new Hashtable();
+			props["name"] = ""; // unnamed, so that each driver registers a channel of its own
+			props["port"] = 0;
+			chan = new TcpChannel(props, null, null);
 			ChannelServices.RegisterChannel(chan);
 
 			eib = (EibDriverInternal)Activator.GetObject(typeof(EibDriverInternal), "tcp://" + hostname + ":8000/EibDriver");
@@ -53,7 +57,10 @@ namespace Sollanor.Services.EIB
 
 		public EibDriver(string hostname, int port)
 		{
-			chan = new TcpChannel(0);
+			Hashtable props = new Hashtable();
+			props["name"] = ""; // unnamed, so that each driver registers a channel of its own
+			props["port"] = 0;
+			chan = new TcpChannel(props, null, null);
 			ChannelServices.RegisterChannel(chan);
 
 			eib = (EibDriverInternal)Activator.GetObject(typeof(EibDriverInternal), "tcp://" + hostname + ":" + port + "/EibDriver");
@@ -61,7 +68,15 @@ namespace Sollanor.Services.EIB
 
 		~EibDriver()
 		{
-			Close();
+			// A finalizer must not throw (it would end the process): Close refuses while handlers
+			// are attached, and unregistering can fail while the runtime shuts down.
+			try
+			{
+				Close();
+			}
+			catch
+			{
+			}
 		}
 
 		public void Close()

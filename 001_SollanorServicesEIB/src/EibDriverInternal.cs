@@ -41,6 +41,7 @@ namespace Sollanor.Services.EIB
 			}
 
 			int eibSerialPort = (int)rKey.GetValue("eib_serial_port", 1);
+			rKey.Close();
 
 			falcon = new Falcon();
 			falcon.ComPort = eibSerialPort;
@@ -82,7 +83,8 @@ namespace Sollanor.Services.EIB
 					}
 					catch
 					{
-						EibDriverEventEx -= handlerEx;
+						// Under the same lock as add and remove, so no subscription made meanwhile is lost.
+						lock (this) EibDriverEventEx -= handlerEx;
 					}
 				}
 			}

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Runtime;
 using System.Runtime.CompilerServices;
 using System.Runtime.Remoting;
@@ -101,7 +102,10 @@ namespace Sollanor.Services.X10
 
         public X10Driver(string hostname)
         {
-            chan = new TcpChannel(0);
+            Hashtable props = new Hashtable();
+            props["name"] = ""; // unnamed, so that each driver registers a channel of its own
+            props["port"] = 0;
+            chan = new TcpChannel(props, null, null);
             ChannelServices.RegisterChannel(chan);
             x10 = (X10DriverInternal)Activator.GetObject(
                 typeof(X10DriverInternal),
@@ -109,7 +113,10 @@ namespace Sollanor.Services.X10
         }
         public X10Driver(string hostname, int port)
         {
-            chan = new TcpChannel(0);
+            Hashtable props = new Hashtable();
+            props["name"] = ""; // unnamed, so that each driver registers a channel of its own
+            props["port"] = 0;
+            chan = new TcpChannel(props, null, null);
             ChannelServices.RegisterChannel(chan);
             x10 = (X10DriverInternal)Activator.GetObject(
                 typeof(X10DriverInternal),
@@ -117,7 +124,15 @@ namespace Sollanor.Services.X10
         }
         ~X10Driver()
         {
-            Disconnect();
+            // A finalizer must not throw (it would end the process): Disconnect refuses while
+            // handlers are attached, and unregistering can fail while the runtime shuts down.
+            try
+            {
+                Disconnect();
+            }
+            catch
+            {
+            }
         }
 
         public void Disconnect()
@@ -246,6 +261,7 @@ namespace Sollanor.Services.X10
                 throw new Exception("Registry key missing (" + regSubKey + ")");
 
             int x10port = (int)regKey.GetValue("x10_serial_port", 1);
+            regKey.Close();
 
             x10driver = new Sollanor.Hardware.Drivers.X10(x10port);
             x10driver.OnOffEvent += new Sollanor.Hardware.Drivers.X10.X10OnOffEventHandler(this.OnOnOffEvent);
@@ -324,8 +340,8 @@ namespace Sollanor.Services.X10
                     }
                     catch
                     {
-                        // Remove broken event handler
-                        X10OnOffEventInternal -=del2;
+                        // Remove broken event handler, under the lock that add and remove hold
+                        lock (this) X10OnOffEventInternal -=del2;
                     }
                 }
             }
@@ -348,8 +364,8 @@ namespace Sollanor.Services.X10
                     }
                     catch
                     {
-                        // Remove broken event handler
-                        X10DimEventInternal -=del2;
+                        // Remove broken event handler, under the lock that add and remove hold
+                        lock (this) X10DimEventInternal -=del2;
                     }
                 }
             }
@@ -372,8 +388,8 @@ namespace Sollanor.Services.X10
                     }
                     catch
                     {
-                        // Remove broken event handler
-                        X10BrightEventInternal -=del2;
+                        // Remove broken event handler, under the lock that add and remove hold
+                        lock (this) X10BrightEventInternal -=del2;
                     }
                 }
             }
