@@ -99,9 +99,9 @@ namespace FalconClientComponentsLib {
         {
             System.Threading.Monitor.Enter(this);
             try {
-                // If the handler was never added, nothing matches and nothing changes. A remove
-                // call after the last sink has been torn down finds the list null and fails here.
-                int n = m_aIBusEventHelpers.Count;
+                // If the handler was never added, nothing matches and nothing changes; the same
+                // holds before the first add and after the last sink has been torn down (list null).
+                int n = (m_aIBusEventHelpers == null) ? 0 : m_aIBusEventHelpers.Count;
                 int i = 0;
                 if ((0 < n)) {
                     for (
@@ -163,7 +163,7 @@ namespace FalconClientComponentsLib {
         {
             System.Threading.Monitor.Enter(this);
             try {
-                int n = m_aIBusEventHelpers.Count;
+                int n = (m_aIBusEventHelpers == null) ? 0 : m_aIBusEventHelpers.Count;
                 int i = 0;
                 if ((0 < n)) {
                     for (
@@ -286,7 +286,7 @@ namespace FalconClientComponentsLib {
         {
             System.Threading.Monitor.Enter(this);
             try {
-                int n = m_aIBusmonClientEventHelpers.Count;
+                int n = (m_aIBusmonClientEventHelpers == null) ? 0 : m_aIBusmonClientEventHelpers.Count;
                 int i = 0;
                 if ((0 < n)) {
                     for (
@@ -341,7 +341,7 @@ namespace FalconClientComponentsLib {
         {
             System.Threading.Monitor.Enter(this);
             try {
-                int n = m_aIBusmonClientEventHelpers.Count;
+                int n = (m_aIBusmonClientEventHelpers == null) ? 0 : m_aIBusmonClientEventHelpers.Count;
                 int i = 0;
                 if ((0 < n)) {
                     for (
