@@ -8,8 +8,8 @@ using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
-// The tests share the working directory (the serial ports are relative to it) and the remoting
-// channel name, so they run one at a time.
+// The tests share the working directory (the serial ports are relative to it), so they run one at
+// a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
@@ -29,10 +29,16 @@ public sealed class Rig : IDisposable
 		Environment.CurrentDirectory = Dir;
 	}
 
+	/// <summary>A serial line from COM{port} to X10, where the interface sits.</summary>
+	public void X10Line(int port)
+	{
+		Start("socat", "pty,link=COM" + port + ",raw,echo=0 pty,link=X10,raw,echo=0", "X10");
+	}
+
 	/// <summary>The X10 interface stand-in at the far end of COM{port}.</summary>
 	public Program X10Interface(int port)
 	{
-		Start("socat", "pty,link=COM" + port + ",raw,echo=0 pty,link=X10,raw,echo=0", "X10");
+		X10Line(port);
 		Program program = Start("mono", Path.Combine(Bin, "X10Interface.exe") + " X10", null);
 		program.Expect("X10 interface on X10");
 		return program;

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading;
 using Sollanor.Hardware.Drivers;
 using Xunit;
 
@@ -112,6 +114,86 @@ public class X10LocalTests
 			Exception e = Assert.ThrowsAny<Exception>(() => new X10(5).Connect());
 			Assert.Equal("Could not connect to X10 hardware", e.Message);
 		}
+	}
+
+	[Fact]
+	public void UploadsThatStallOrFillTheBufferKeepTheReceiveThreadRunning()
+	{
+		using (Rig rig = new Rig())
+		{
+			CommPort far = FarEnd(rig, 6);
+			X10 x10 = new X10(6);
+			BlockingCollection<string> events = new BlockingCollection<string>();
+			x10.OnOffEvent += (house, unit, on) => events.Add(X10.GetHouseCode(house) + X10.GetDeviceCode(unit) + " " + on);
+			x10.Connect();
+			try
+			{
+				// Length 2, the mask, then nothing: the driver's read times out and drops the upload.
+				Upload(far, new byte[] { 2, 0x02 });
+				Thread.Sleep(2000);
+				// The longest upload: A1 to A7, then "A On" in its last place.
+				Upload(far, new byte[] { 9, 0x80, 0x66, 0x6E, 0x62, 0x6A, 0x61, 0x69, 0x65, 0x62 });
+				Assert.Equal("A7 True", Rig.Take(events));
+			}
+			finally
+			{
+				x10.Disconnect();
+				far.Close();
+			}
+		}
+	}
+
+	[Fact]
+	public void DisconnectLetsAnExchangeInProgressEnd()
+	{
+		using (Rig rig = new Rig())
+		{
+			CommPort far = FarEnd(rig, 7);
+			X10 x10 = new X10(7);
+			x10.Connect();
+			// Asked for the time, the driver sends it (0x9B and six bytes) and waits for its checksum.
+			far.Write(new byte[] { 0xA5 });
+			Assert.Equal(0x9B, Read(far, 7)[0]);
+			x10.Disconnect();
+			// Left unanswered, it sent the six bytes twice more before Disconnect closed the port.
+			Assert.Equal(12, Read(far, 12).Length);
+			far.Close();
+		}
+	}
+
+	/// <summary>The far end of COM{port}, where the interface sits, driven by the test.</summary>
+	static CommPort FarEnd(Rig rig, int port)
+	{
+		rig.X10Line(port);
+		CommPort far = new CommPort();
+		far.PortName = "X10";
+		far.BaudRate = 4800;
+		far.Open();
+		return far;
+	}
+
+	/// <summary>As the interface does, repeats 0x5A until the driver asks for the upload (0xC3).</summary>
+	static void Upload(CommPort far, byte[] upload)
+	{
+		for (int i = 0; ; i++)
+		{
+			Assert.True(i < 10, "the driver does not take the upload");
+			far.Write(new byte[] { 0x5A });
+			byte[] answer = far.Read(1);
+			if (answer.Length > 0 && answer[0] == 0xC3)
+				break;
+		}
+		far.Write(upload);
+	}
+
+	/// <summary>Up to n bytes, as many as come before a read times out.</summary>
+	static byte[] Read(CommPort far, int n)
+	{
+		byte[] all = new byte[0];
+		byte[] part;
+		while (all.Length < n && (part = far.Read(n - all.Length)).Length > 0)
+			all = all.Concat(part).ToArray();
+		return all;
 	}
 
 	[Fact]

@@ -214,12 +214,15 @@ namespace Sollanor.Hardware.Drivers
 
 		public void Disconnect()
 		{
-			// The port is cleared first so the receive loop's exit condition sees null before the
-			// thread is aborted.
-			if(port != null)
+			// The port is closed and cleared under the lock that the receive loop and each send
+			// hold, so none of them is using it meanwhile; the loop then sees null and ends.
+			lock (this)
 			{
-				port.Close();
-				port = null;
+				if(port != null)
+				{
+					port.Close();
+					port = null;
+				}
 			}
 
 			if(receiveThread != null)
@@ -239,7 +242,7 @@ namespace Sollanor.Hardware.Drivers
 					// Only a byte already buffered is read, under the lock that each send holds, so a
 					// send and this loop never read the port at the same time. An empty result means
 					// nothing came; the loop then waits with the lock released and polls again.
-					byte[] dataBuffer = port.HasData ? port.Read(1) : new byte[0];
+					byte[] dataBuffer = port != null && port.HasData ? port.Read(1) : new byte[0];
 					if (dataBuffer.Length > 0)
 					{
 					
@@ -302,7 +305,8 @@ namespace Sollanor.Hardware.Drivers
 		{
 			X10HouseCode houseCode = (X10HouseCode)(m_interfaceDataBuffer[i + 2] >> 4);
 			X10Function function = (X10Function)(m_interfaceDataBuffer[i + 2] & 0x0F);
-			int dimValue = (m_interfaceDataBuffer[i + 3] * 100) / 210;
+			// The amount follows the function byte, so a function at the end of the upload has none.
+			int dimValue = (i + 3 <= m_interfaceDataBuffer[0]) ? (m_interfaceDataBuffer[i + 3] * 100) / 210 : 0;
 
 			switch(function)
 			{
@@ -565,9 +569,17 @@ namespace Sollanor.Hardware.Drivers
 			
 			int dataBufferIndex = 1;
 			
-			while (charRead-- != 0)
+			try
 			{
-				m_interfaceDataBuffer[dataBufferIndex++] = ReadByte();
+				while (charRead-- != 0)
+				{
+					m_interfaceDataBuffer[dataBufferIndex++] = ReadByte();
+				}
+			}
+			catch
+			{
+				// A read timed out before the whole upload came: it is dropped.
+				return false;
 			}
 
 			return true;
@@ -743,9 +755,9 @@ namespace Sollanor.Hardware.Drivers
 		/// </summary>
 		public static bool CheckComPort(int port)
 		{
+			X10 x10 = new X10(port);
 			try
 			{
-				X10 x10 = new X10(port);
 				x10.Connect();
 
 				if(x10.SetInterfaceClock())
@@ -763,6 +775,7 @@ namespace Sollanor.Hardware.Drivers
 			}
 			catch
 			{
+				x10.Disconnect();
 				return false;
 			}
 		}
