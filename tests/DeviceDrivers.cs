@@ -82,7 +82,7 @@ public static class DeviceDrivers
 			Assert.Equal("meter 300", Rig.Take(events));
 			bus.Type("0A06 01 2C");
 			Assert.Equal("light 300", Rig.Take(events));
-			bus.Type("0A07 8C 1A");
+			bus.Type("0A07 8B E6");
 			Assert.Equal("wind -21", Rig.Take(events));
 			Assert.Equal(21.0, temperature.Temperature);
 			Assert.Equal(300, meter.S0PulseCount);

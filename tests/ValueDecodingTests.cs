@@ -32,8 +32,8 @@ public class ValueDecodingTests
 	public void EachTypeDecodesItsBytes()
 	{
 		Assert.Equal(21.0f, EISValue.ToSingle(new byte[] { 0x0C, 0x1A }, EISType.EIS5_16BitFloat));
-		Assert.Equal(-21.0, EISValue.ToDouble(new byte[] { 0x8C, 0x1A }, EISType.EIS5_16BitFloat), 3);
-		// Negative zero mantissa stands for -2048.
+		// The mantissa is two's complement: the sign bit alone stands for -2048.
+		Assert.Equal(-21.0, EISValue.ToDouble(new byte[] { 0x8B, 0xE6 }, EISType.EIS5_16BitFloat), 3);
 		Assert.Equal(-20.48f, EISValue.ToSingle(new byte[] { 0x80, 0x00 }, EISType.EIS5_16BitFloat));
 		Assert.Equal(300, EISValue.ToInt32(new byte[] { 0x01, 0x2C }, EISType.EIS10_16BitCounter));
 		Assert.Equal(-1, EISValue.ToInt16(new byte[] { 0xFF, 0xFF }, EISType.EIS10_16BitCounter));

@@ -270,12 +270,12 @@ namespace Sollanor.Hardware.Drivers.EIB
                     break;
                 case EISType.EIS5_16BitFloat:
                     {
-                        // Bit 7 is the sign, bits 6-3 the exponent, and the low 3 bits plus
-                        // data[1] an 11-bit mantissa, giving 0.01 * m * 2^e. Example: {0x0C, 0x1A}
-                        // has e=1 and m=1050, giving 21.0.
+                        // Bits 6-3 are the exponent; bit 7, the low 3 bits and data[1] a 12-bit
+                        // two's complement mantissa, giving 0.01 * m * 2^e. Example: {0x0C, 0x1A}
+                        // has e=1 and m=1050, giving 21.0; {0x8B, 0xE6} has m=-1050, giving -21.0.
                         int sgn = ((data[0] & 0x80) == 0x80) ? -1 : 1;
-                        int val1 = sgn * (int)((data[0] & 0x7) << 8 | data[1]);
-                        if (val1 == 0 && sgn == -1) val1 = -0x800; // Convert negative zero to a negative number
+                        int val1 = (int)((data[0] & 0x7) << 8 | data[1]);
+                        if (sgn == -1) val1 -= 0x800; // The sign bit weighs -2048
                         int n = (data[0] & 0x78) >> 3;
                         val = ((float)(0.01f * (val1 * (1 << n))));
                     }
