@@ -26,6 +26,7 @@ public static class DeviceDrivers
 			lamp.On = true;
 			lamp.On = false;
 			inverted.On = true;
+			Assert.True(inverted.On);
 			inverted.On = false;
 			foreach (string line in new string[] { "A1", "A On", "A1", "A Off", "A2", "A Off", "A2", "A On" })
 				x10Interface.Expect(line);
@@ -35,6 +36,7 @@ public static class DeviceDrivers
 			Assert.True(lamp.On);
 			x10Interface.Type("A2 On");
 			Assert.Equal("inverted False", Rig.Take(events));
+			Assert.False(inverted.On);
 		}
 		finally
 		{

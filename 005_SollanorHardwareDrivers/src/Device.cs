@@ -84,9 +84,9 @@ namespace Sollanor.Hardware.Drivers
 		}
 
 		/// <summary>
-		/// This reports synchronized, but the underlying ArrayList is accessed without locking.
+		/// Not synchronized: the underlying ArrayList is accessed without locking.
 		/// </summary>
-		public bool IsSynchronized { get { return true; } }
+		public bool IsSynchronized { get { return false; } }
 		public object SyncRoot { get { return this; } }
 
 		public IEnumerator GetEnumerator()
@@ -117,16 +117,13 @@ namespace Sollanor.Hardware.Drivers
 			get { return bOn; }
 			set
 			{
-				// The stored state is the bus state, so with Inverted set, setting On to true
-				// stores and sends false.
-				if ( Inverted )
-					bOn = !value;
-				else
-					bOn = value;
+				// The stored state is the device's, as in OnOnOffEvent; the bus state sent is
+				// inverted where set, so with Inverted set, setting On to true sends false.
+				bOn = value;
 
 				// Without a driver the state changes only locally and nothing is sent.
 				if ( Driver != null )
-					Driver.SendOnOff( this, bOn );
+					Driver.SendOnOff( this, Inverted ? !bOn : bOn );
 			}
 		}
 

@@ -213,7 +213,7 @@ namespace Sollanor.Hardware.Drivers
 				{
 					case ConnectionType.EibLocal:
 						// An on/off telegram is one byte, 1 for on and 0 for off; OnOffDevice
-						// passes its stored state, already inverted where set.
+						// passes the bus state, already inverted where set.
 						localEib.Transmit( new GroupAddress( device.Address ), new byte[] { (byte) ( bOn ? 1 : 0 ) }, 1 );
 						break;
 
