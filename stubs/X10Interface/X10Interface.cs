@@ -1,6 +1,7 @@
-// Stand-in for the serial powerline interface that 004/src/X10.cs talks to (a device). Run at the
-// far end of a pseudo-terminal pair, it speaks the protocol X10.cs writes and reads, prints what it
-// is asked to send, and turns each line typed on its standard input into powerline traffic:
+// Stand-in for the serial powerline interface that Sollanor.Hardware.Drivers/X10.cs talks to (a
+// device). Run at the far end of a pseudo-terminal pair, it speaks the protocol X10.cs writes and
+// reads, prints what it is asked to send, and turns each line typed on its standard input into
+// powerline traffic:
 // "A1 On", "A1 Off", "A1 Dim 105", "A1 Bright 105" (amount 0-210), "A AllUnitsOff",
 // "A AllLightsOn", "A AllLightsOff", or "clock" to ask for the time as after a power loss.
 //   socat pty,link=COM1,raw,echo=0 pty,link=X10,raw,echo=0 &
