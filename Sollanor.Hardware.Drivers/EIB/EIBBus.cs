@@ -274,10 +274,10 @@ namespace Sollanor.Hardware.Drivers.EIB
                         // two's complement mantissa, giving 0.01 * m * 2^e. Example: {0x0C, 0x1A}
                         // has e=1 and m=1050, giving 21.0; {0x8B, 0xE6} has m=-1050, giving -21.0.
                         int sgn = ((data[0] & 0x80) == 0x80) ? -1 : 1;
-                        int val1 = (int)((data[0] & 0x7) << 8 | data[1]);
+                        int val1 = (data[0] & 0x7) << 8 | data[1];
                         if (sgn == -1) val1 -= 0x800; // The sign bit weighs -2048
                         int n = (data[0] & 0x78) >> 3;
-                        val = ((float)(0.01f * (val1 * (1 << n))));
+                        val = 0.01f * (val1 * (1 << n));
                     }
                     break;
                 case EISType.EIS9_32BitFloat:
@@ -413,7 +413,7 @@ namespace Sollanor.Hardware.Drivers.EIB
             {
                 // m_comPort is 1-based: 1 selects PORT1, and the ComPort setter keeps it within 1-8.
                 string guid = ediManager.GetStandardEdiGuid(ports[m_comPort-1],EdiType.SERIAL);
-                _GUID temp = Parse(guid);
+                _GUID deviceGuid = Parse(guid);
 
                 // An existing connection is closed first, so its event subscription is removed
                 // before a new one is made.
@@ -429,7 +429,7 @@ namespace Sollanor.Hardware.Drivers.EIB
                 //meaning that we supply the connection object with the COM-port we prefer
                 IConnectionCustom con=(IConnectionCustom)classObject;
                 con.Mode=ConnectionMode.LINKLAYER;
-                DeviceOpenError res = con.Open(temp);
+                DeviceOpenError res = con.Open(deviceGuid);
                 if (res != DeviceOpenError.SUCCESS)
                 {
                     throw new Exception("Open error [" + res + "]");
@@ -445,7 +445,7 @@ namespace Sollanor.Hardware.Drivers.EIB
                 UCOMIConnectionPoint iCP;
                 // Close looks up the connection point with this same GUID, so both strings must
                 // stay identical.
-                Guid myGUID = new Guid((string)"0826ffc4-ff34-11d3-b34b-009027434ffa");
+                Guid myGUID = new Guid("0826ffc4-ff34-11d3-b34b-009027434ffa");
                 iCPC.FindConnectionPoint(ref myGUID,out iCP);
                 
                 iCP.Advise(this, out m_cookie);
@@ -471,7 +471,7 @@ namespace Sollanor.Hardware.Drivers.EIB
             {
                 UCOMIConnectionPointContainer iCPC = (UCOMIConnectionPointContainer)m_groupDataTransfer;
                 UCOMIConnectionPoint iCP;
-                Guid myGUID = new Guid((string)"0826ffc4-ff34-11d3-b34b-009027434ffa");
+                Guid myGUID = new Guid("0826ffc4-ff34-11d3-b34b-009027434ffa");
                 iCPC.FindConnectionPoint(ref myGUID, out iCP);
 
                 // After unadvising, no further Group* callbacks reach this object.
