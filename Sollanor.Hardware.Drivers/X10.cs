@@ -513,10 +513,6 @@ namespace Sollanor.Hardware.Drivers
 
 		private void WriteBytes(byte[] data)
 		{
-			for(int i = 0; i < data.Length; i++)
-			{
-			}
-
 			port.Write(data);
 		}
 
