@@ -123,7 +123,7 @@ namespace Sollanor.Hardware.Drivers
 						// The remote drivers get no explicit open call here; constructing them is
 						// all this method does for them.
 						remoteEib = new Sollanor.Services.EIB.EibDriver( conn.Server, conn.Port );
-						remoteEib.EibTelegramReceived += new Sollanor.Services.EIB.EibDriver.TelegramEventHandler( this.OnEibTelegramEvent2 );
+						remoteEib.EibTelegramReceived += new Sollanor.Services.EIB.EibDriver.TelegramEventHandler( this.OnRemoteEibTelegramEvent );
 						break;
 
 					case ConnectionType.X10Local:
@@ -134,7 +134,7 @@ namespace Sollanor.Hardware.Drivers
 
 					case ConnectionType.X10Remote:
 						remoteX10 = new Sollanor.Services.X10.X10Driver( conn.Server, conn.Port );
-						remoteX10.X10OnOffEvent += new Sollanor.Services.X10.X10Driver.OnOffEventHandler( this.OnX10OnOffEvent2 );
+						remoteX10.X10OnOffEvent += new Sollanor.Services.X10.X10Driver.OnOffEventHandler( this.OnRemoteX10OnOffEvent );
 						break;
 				}
 
@@ -171,7 +171,7 @@ namespace Sollanor.Hardware.Drivers
 						break;
 
 					case ConnectionType.EibRemote:
-						remoteEib.EibTelegramReceived -= new Sollanor.Services.EIB.EibDriver.TelegramEventHandler( this.OnEibTelegramEvent2 );
+						remoteEib.EibTelegramReceived -= new Sollanor.Services.EIB.EibDriver.TelegramEventHandler( this.OnRemoteEibTelegramEvent );
 						remoteEib.Close();
 						remoteEib = null;
 						break;
@@ -183,7 +183,7 @@ namespace Sollanor.Hardware.Drivers
 						break;
 
 					case ConnectionType.X10Remote:
-						remoteX10.X10OnOffEvent -= new Sollanor.Services.X10.X10Driver.OnOffEventHandler( this.OnX10OnOffEvent2 );
+						remoteX10.X10OnOffEvent -= new Sollanor.Services.X10.X10Driver.OnOffEventHandler( this.OnRemoteX10OnOffEvent );
 						remoteX10.Disconnect();
 						remoteX10 = null;
 						break;
@@ -279,7 +279,7 @@ namespace Sollanor.Hardware.Drivers
 		}
 
 		// Remote EIB bus event handler.
-		private void OnEibTelegramEvent2( String groupAddress, byte[] data )
+		private void OnRemoteEibTelegramEvent( String groupAddress, byte[] data )
 		{
 			foreach ( Device device in Devices )
 			{
@@ -296,10 +296,7 @@ namespace Sollanor.Hardware.Drivers
 
 						case 2:
 							if ( device is ITemperature )
-							{
-								double temperature = EISValue.ToDouble( data, EISType.EIS5_16BitFloat );
-								((ITemperature) device).OnTemperatureEvent( temperature );
-							}
+								((ITemperature) device).OnTemperatureEvent( EISValue.ToDouble( data, EISType.EIS5_16BitFloat ) );
 
 							if ( device is IS0PulseSensor )
 								((IS0PulseSensor) device).OnS0Event( EISValue.ToUInt16( data, EISType.EIS10_16BitCounter ) );
@@ -331,7 +328,7 @@ namespace Sollanor.Hardware.Drivers
 		}
 
 		// Remote X10 bus event handler.
-		private void OnX10OnOffEvent2( string X10Address, bool bOn )
+		private void OnRemoteX10OnOffEvent( string X10Address, bool bOn )
 		{
 			foreach ( Device device in Devices )
 			{
