@@ -333,15 +333,15 @@ namespace Sollanor.Services.X10
 
                 foreach(Delegate del in invokeList)
                 {
-                    X10Driver.OnOffEventHandler del2 = (X10Driver.OnOffEventHandler)del;
+                    X10Driver.OnOffEventHandler handler = (X10Driver.OnOffEventHandler)del;
                     try
                     {
-                        del2(sAddress, bOn);
+                        handler(sAddress, bOn);
                     }
                     catch
                     {
                         // Remove broken event handler, under the lock that add and remove hold
-                        lock (this) X10OnOffEventInternal -=del2;
+                        lock (this) X10OnOffEventInternal -=handler;
                     }
                 }
             }
@@ -357,15 +357,15 @@ namespace Sollanor.Services.X10
 
                 foreach(Delegate del in invokeList)
                 {
-                    X10Driver.DimEventHandler del2 = (X10Driver.DimEventHandler)del;
+                    X10Driver.DimEventHandler handler = (X10Driver.DimEventHandler)del;
                     try
                     {
-                        del2(sAddress, dimValue);
+                        handler(sAddress, dimValue);
                     }
                     catch
                     {
                         // Remove broken event handler, under the lock that add and remove hold
-                        lock (this) X10DimEventInternal -=del2;
+                        lock (this) X10DimEventInternal -=handler;
                     }
                 }
             }
@@ -381,15 +381,15 @@ namespace Sollanor.Services.X10
 
                 foreach(Delegate del in invokeList)
                 {
-                    X10Driver.BrightEventHandler del2 = (X10Driver.BrightEventHandler)del;
+                    X10Driver.BrightEventHandler handler = (X10Driver.BrightEventHandler)del;
                     try
                     {
-                        del2(sAddress, brightValue);
+                        handler(sAddress, brightValue);
                     }
                     catch
                     {
                         // Remove broken event handler, under the lock that add and remove hold
-                        lock (this) X10BrightEventInternal -=del2;
+                        lock (this) X10BrightEventInternal -=handler;
                     }
                 }
             }

@@ -6,7 +6,7 @@ namespace Sollanor.Services.X10
 {
     /// <summary>
     /// The <c>X10Service</c> class is meant to act as an extension to the 
-    /// <c>Sollanor.Drivers.X10</c> class.  It serves the purpose of providing
+    /// <c>Sollanor.Hardware.Drivers.X10</c> class.  It serves the purpose of providing
     /// <strong>MSRemoting</strong> functionality to the X10 serial port
     /// driver.
     ///
