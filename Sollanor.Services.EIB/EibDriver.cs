@@ -89,7 +89,7 @@ namespace Sollanor.Services.EIB
 			{
 				ChannelServices.UnregisterChannel(chan);
 			}
-    chan = null;
+			chan = null;
 			eib = null;
 		}
 

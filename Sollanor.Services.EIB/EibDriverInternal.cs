@@ -37,7 +37,7 @@ namespace Sollanor.Services.EIB
 
 			if (rKey == null) // Eib parameters not present in registry
 			{
-				throw new Exception("Registry key missing (Software\\Sollanor\\Sollanor EIB Service)");
+				throw new Exception("Registry key missing (" + regSubKey + ")");
 			}
 
 			int eibSerialPort = (int)rKey.GetValue("eib_serial_port", 1);
