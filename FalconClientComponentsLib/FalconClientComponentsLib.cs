@@ -63,11 +63,11 @@ namespace FalconClientComponentsLib {
             System.Runtime.InteropServices.UCOMIConnectionPointContainer pCPC = ((System.Runtime.InteropServices.UCOMIConnectionPointContainer)(this));
             // Interface id of the outgoing event interface whose connection point is looked up on
             // this object.
-            System.Guid pIID = new System.Guid(new System.Byte[] {54, 4, 27, 64, 74, 255, 211, 17, 179, 75, 0, 144, 39, 67, 79, 250});
+            System.Guid pIID = typeof(IBusEvent).GUID;
             pCPC.FindConnectionPoint(ref pIID, out pCP);
             // The connection point is kept for the lifetime of the subscriptions and is used for
             // every Advise and Unadvise on this object.
-            m_IBusEventCP = ((System.Runtime.InteropServices.UCOMIConnectionPoint)(pCP));
+            m_IBusEventCP = pCP;
             m_aIBusEventHelpers = new System.Collections.ArrayList();
         }
         public virtual void add_OnStatus(IBusEvent_OnStatusEventHandler handler)
@@ -257,9 +257,9 @@ namespace FalconClientComponentsLib {
             System.Runtime.InteropServices.UCOMIConnectionPointContainer pCPC = ((System.Runtime.InteropServices.UCOMIConnectionPointContainer)(this));
             // Interface id of the monitor's outgoing event interface, used to find its connection
             // point on this object.
-            System.Guid pIID = new System.Guid(new System.Byte[] {55, 4, 27, 64, 74, 255, 211, 17, 179, 75, 0, 144, 39, 67, 79, 250});
+            System.Guid pIID = typeof(IBusmonClientEvent).GUID;
             pCPC.FindConnectionPoint(ref pIID, out pCP);
-            m_IBusmonClientEventCP = ((System.Runtime.InteropServices.UCOMIConnectionPoint)(pCP));
+            m_IBusmonClientEventCP = pCP;
             m_aIBusmonClientEventHelpers = new System.Collections.ArrayList();
         }
         public virtual void add_OnTelegram(IBusmonClientEvent_OnTelegramEventHandler handler)
@@ -418,12 +418,12 @@ namespace FalconClientComponentsLib {
 
     // CLASS: BusTelegram
     [GuidAttribute("401B0439-FF4A-11D3-B34B-009027434FFA"), ComImport()]
-    [TypeLibType(((short)2))]
-    [ClassInterface(((short)0))]
+    [TypeLibType(TypeLibTypeFlags.FCanCreate)]
+    [ClassInterface(ClassInterfaceType.None)]
     public class BusTelegram : IBusTelegram, IBusTelegramCustom {
         // Method: InitFromMessage
         [MethodImpl(MethodImplOptions.InternalCall)]
-        [DispId(4), TypeLibFunc(((short)65))]
+        [DispId(4), TypeLibFunc(TypeLibFuncFlags.FRestricted | TypeLibFuncFlags.FHidden)]
         public virtual extern void InitFromMessage([MarshalAs(UnmanagedType.Struct), In()]
         object Msg);
         /// <summary>
@@ -437,7 +437,7 @@ namespace FalconClientComponentsLib {
 
     // INTERFACE: IBus
     [GuidAttribute("401B0431-FF4A-11D3-B34B-009027434FFA"), ComImport()]
-    [TypeLibType(((short)4160))]
+    [TypeLibType(TypeLibTypeFlags.FDispatchable | TypeLibTypeFlags.FDual)]
     public interface IBus {
         // Method: CreateTelegram
         [DispId(1)]
@@ -453,8 +453,8 @@ namespace FalconClientComponentsLib {
     // INTERFACE: IBusEvent
     [GuidAttribute("401B0436-FF4A-11D3-B34B-009027434FFA"), ComImport()]
     [DefaultMember("OnTelegram")]
-    [TypeLibType(((short)4096))]
-    [InterfaceType(((short)2))]
+    [TypeLibType(TypeLibTypeFlags.FDispatchable)]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IBusEvent {
         // Method: OnTelegram
         [DispId(0), MethodImpl((MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall))]
@@ -476,17 +476,17 @@ namespace FalconClientComponentsLib {
     object Telegram);
     // INTERFACE: IBusTelegram
     [GuidAttribute("401B0434-FF4A-11D3-B34B-009027434FFA"), ComImport()]
-    [TypeLibType(((short)4160))]
+    [TypeLibType(TypeLibTypeFlags.FDispatchable | TypeLibTypeFlags.FDual)]
     public interface IBusTelegram {
         // Method: InitFromMessage
-        [DispId(4), TypeLibFunc(((short)65)), MethodImpl(MethodImplOptions.InternalCall)]
+        [DispId(4), TypeLibFunc(TypeLibFuncFlags.FRestricted | TypeLibFuncFlags.FHidden), MethodImpl(MethodImplOptions.InternalCall)]
         void InitFromMessage([MarshalAs(UnmanagedType.Struct), In()]
         object Msg);
     }
 
     // INTERFACE: IBusTelegramCustom
     [GuidAttribute("401B0435-FF4A-11D3-B34B-009027434FFA"), ComImport()]
-    [InterfaceType(((short)1))]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IBusTelegramCustom {
         // Method: InitFromFalconMessage
         [MethodImpl(MethodImplOptions.InternalCall)]
@@ -496,8 +496,8 @@ namespace FalconClientComponentsLib {
 
     // INTERFACE: IBusmonClientEvent
     [GuidAttribute("401B0437-FF4A-11D3-B34B-009027434FFA"), ComImport()]
-    [TypeLibType(((short)4096))]
-    [InterfaceType(((short)2))]
+    [TypeLibType(TypeLibTypeFlags.FDispatchable)]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IBusmonClientEvent {
         // Method: OnFalconMessage
         [DispId(1), MethodImpl((MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall))]
@@ -518,8 +518,8 @@ namespace FalconClientComponentsLib {
     [GuidAttribute("401B0438-FF4A-11D3-B34B-009027434FFA"), ComVisible(false)]
     [ComImport()]
     [ComSourceInterfaces("FalconClientComponentsLib.IBusEvent\0\0")]
-    [TypeLibType(((short)2))]
-    [ClassInterface(((short)0))]
+    [TypeLibType(TypeLibTypeFlags.FCanCreate)]
+    [ClassInterface(ClassInterfaceType.None)]
     public class __Bus : IBus {
         // Method: CreateTelegram
         [DispId(1)]
@@ -533,7 +533,7 @@ namespace FalconClientComponentsLib {
     }
 
     // CLASS: __BusmonClient
-    [GuidAttribute("401B043B-FF4A-11D3-B34B-009027434FFA"), ComSourceInterfaces("FalconClientComponentsLib.IBusmonClientEvent\0\0"), TypeLibType(((short)2)), ClassInterface(((short)0)), ComVisible(false)]
+    [GuidAttribute("401B043B-FF4A-11D3-B34B-009027434FFA"), ComSourceInterfaces("FalconClientComponentsLib.IBusmonClientEvent\0\0"), TypeLibType(TypeLibTypeFlags.FCanCreate), ClassInterface(ClassInterfaceType.None), ComVisible(false)]
     [ComImport()]
     public class __BusmonClient : FalconInternalInterfacesLib.IBusmon {
         // Property: Connection
@@ -568,9 +568,9 @@ namespace FalconClientComponentsLib {
     /// only the class id differs.
     /// </summary>
     [ComImport()]
-    [ClassInterface(((short)0))]
+    [ClassInterface(ClassInterfaceType.None)]
     [GuidAttribute("65E55196-7829-11D4-AE85-00105AA2DD97")]
-    [TypeLibType(((short)2))]
+    [TypeLibType(TypeLibTypeFlags.FCanCreate)]
     [ComSourceInterfaces("FalconInterfacesLib.IClientGroupDataEvent\0\0")]
     [ComVisible(false)]
     public class __ConfirmedGroupDataClient : FalconInterfacesLib.IGroupDataTransfer {
@@ -621,11 +621,11 @@ namespace FalconClientComponentsLib {
     /// they may hold are checked by the COM component, not here.
     /// </summary>
     [ComImport()]
-    [TypeLibType(((short)2))]
+    [TypeLibType(TypeLibTypeFlags.FCanCreate)]
     [GuidAttribute("401B043C-FF4A-11D3-B34B-009027434FFA")]
     [ComSourceInterfaces("FalconInterfacesLib.IClientGroupDataEvent\0\0")]
     [ComVisible(false)]
-    [ClassInterface(((short)0))]
+    [ClassInterface(ClassInterfaceType.None)]
     public class __GroupDataClient : FalconInterfacesLib.IGroupDataTransfer {
         // Property: Connection
         [return: MarshalAs(UnmanagedType.Interface)]
